@@ -57,7 +57,7 @@ static DeviceSet *load(void)
     const char *path = getenv("SETUPAPI_DEVICES");
     FILE *f = path ? fopen(path, "r") : NULL;
     if (!f)
-        return errno = ERROR_FILE_NOT_FOUND, NULL;
+        return NULL;
     char line[1024];
     size_t n = 0;
     while (fgets(line, sizeof line, f))
