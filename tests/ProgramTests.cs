@@ -71,24 +71,27 @@ namespace tests
             return (process.ExitCode, output.Result, error);
         }
 
+        /// <summary>Runs the program, which must succeed and change just the given rows.</summary>
+        (int exitCode, string output, string error) RunChanging((string id, int problem)[] changes, string program, params string[] args)
+        {
+            var expected = ProblemsWith(changes);
+            var result = Run(program, args);
+            Assert.Equal(0, result.exitCode);
+            Assert.Equal(expected, Problems());
+            return result;
+        }
+
         [Fact]
         public void Gpsdev0DisablesUbloxPortAndGpsdev1EnablesIt()
         {
-            var expected = ProblemsWith((Ublox, 22));
-            Assert.Equal(0, Run("gpsdev", "0").exitCode);
-            Assert.Equal(expected, Problems());
-
-            expected = ProblemsWith((Ublox, 0));
-            Assert.Equal(0, Run("gpsdev", "1").exitCode);
-            Assert.Equal(expected, Problems());
+            RunChanging(new[] { (Ublox, 22) }, "gpsdev", "0");
+            RunChanging(new[] { (Ublox, 0) }, "gpsdev", "1");
         }
 
         [Fact]
         public void Gpsdev2DisablesHuaweiSensor()
         {
-            var expected = ProblemsWith((Huawei, 22));
-            Assert.Equal(0, Run("gpsdev", "2").exitCode);
-            Assert.Equal(expected, Problems());
+            RunChanging(new[] { (Huawei, 22) }, "gpsdev", "2");
         }
 
         [Fact]
@@ -115,29 +118,19 @@ namespace tests
         [Fact]
         public void SetDevDisablesAndEnablesEveryDeviceHoldingTheId()
         {
-            var expected = ProblemsWith((Ublox, 22));
-            var result = Run("SetDev", "disable", "VID_1546");
-            Assert.Equal(0, result.exitCode);
-            Assert.Equal(expected, Problems());
+            var result = RunChanging(new[] { (Ublox, 22) }, "SetDev", "disable", "VID_1546");
             Assert.Contains(Ublox, result.output);
             Assert.Contains(Disabled, result.output);
             Assert.DoesNotContain(Disabled, result.error);
 
-            expected = ProblemsWith((Ublox, 0), (Disabled, 0));
-            Assert.Equal(0, Run("SetDev", "enable", "VID_1546").exitCode);
-            Assert.Equal(expected, Problems());
+            RunChanging(new[] { (Ublox, 0), (Disabled, 0) }, "SetDev", "enable", "VID_1546");
         }
 
         [Fact]
         public void SetDevUsbChangesOnlyTheUsbClassAtmelDevice()
         {
-            var expected = ProblemsWith((Atmel, 22));
-            Assert.Equal(0, Run("SetDev", "usb-disable").exitCode);
-            Assert.Equal(expected, Problems());
-
-            expected = ProblemsWith((Atmel, 0));
-            Assert.Equal(0, Run("SetDev", "usb-enable").exitCode);
-            Assert.Equal(expected, Problems());
+            RunChanging(new[] { (Atmel, 22) }, "SetDev", "usb-disable");
+            RunChanging(new[] { (Atmel, 0) }, "SetDev", "usb-enable");
         }
 
         [Fact]
