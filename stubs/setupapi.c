@@ -96,12 +96,17 @@ static void save(DeviceSet *set)
     fclose(f);
 }
 
+/* The row of a device node, NULL for the root, an unlisted node or no set. */
+static Device *at(DeviceSet *set, uint32_t devInst)
+{
+    if (!set || set == INVALID_HANDLE_VALUE || devInst < 2 || devInst - 2 >= set->count)
+        return NULL;
+    return &set->rows[devInst - 2];
+}
+
 static Device *row(void *handle, const SP_DEVINFO_DATA *data)
 {
-    DeviceSet *set = handle;
-    if (!set || handle == INVALID_HANDLE_VALUE || !data || data->DevInst < 2 || data->DevInst - 2 >= set->count)
-        return NULL;
-    return &set->rows[data->DevInst - 2];
+    return data ? at(handle, data->DevInst) : NULL;
 }
 
 void *SetupDiGetClassDevsW(const GUID *classGuid, const uint16_t *enumerator, void *parent, uint32_t flags)
@@ -209,8 +214,9 @@ int SetupDiChangeState(void *handle, SP_DEVINFO_DATA *data)
 static int find(uint32_t devInst, unsigned *problem)
 {
     DeviceSet *set = load();
-    int found = devInst == ROOT_DEVINST || (set && devInst >= 2 && devInst - 2 < set->count);
-    *problem = found && devInst != ROOT_DEVINST ? set->rows[devInst - 2].problem : 0;
+    Device *d = at(set, devInst);
+    int found = devInst == ROOT_DEVINST || d;
+    *problem = d ? d->problem : 0;
     free(set);
     return found;
 }
