@@ -3,6 +3,7 @@
  * programs run on Linux. It is not Windows: the devices are the rows of a plain text table
  * named by the environment variable SETUPAPI_DEVICES, one device a line, tab-separated:
  *   setup-class GUID, device instance ID, hardware IDs (comma-separated), CM problem number
+ * Problem 45 (CM_PROB_PHANTOM) marks a device that is installed but not attached.
  * Only the exports the programs import are here. Each one leaves the Win32 error in errno,
  * which .NET reads back as the last error. A state change is written back to the table.
  */
@@ -30,6 +31,8 @@
 #define DN_STARTED 0x8
 #define DN_HAS_PROBLEM 0x400
 #define CM_PROB_DISABLED 22
+#define CM_PROB_PHANTOM 45
+#define DIGCF_PRESENT 0x2
 #define ROOT_DEVINST 1 /* rows are 2, 3, ... in table order */
 #define INVALID_HANDLE_VALUE ((void *)-1)
 
@@ -47,7 +50,7 @@ typedef struct {
     uint32_t change; /* DICS_* set by SetupDiSetClassInstallParams, 0 when none */
 } Device;
 
-typedef struct { char path[4096]; size_t count; Device rows[]; } DeviceSet;
+typedef struct { char path[4096]; int present; size_t count; Device rows[]; } DeviceSet;
 
 static int fail(int error) { errno = error; return 0; }
 
@@ -111,10 +114,11 @@ static Device *row(void *handle, const SP_DEVINFO_DATA *data)
 
 void *SetupDiGetClassDevsW(const GUID *classGuid, const uint16_t *enumerator, void *parent, uint32_t flags)
 {
-    /* Every row is listed, as with DIGCF_ALLCLASSES, which both programs pass. */
+    /* Every class is listed, as with DIGCF_ALLCLASSES, which both programs pass. */
     DeviceSet *set = load();
     if (!set)
         return errno = ERROR_FILE_NOT_FOUND, INVALID_HANDLE_VALUE;
+    set->present = (flags & DIGCF_PRESENT) != 0;
     errno = 0;
     return set;
 }
@@ -133,14 +137,19 @@ int SetupDiEnumDeviceInfo(void *handle, uint32_t index, SP_DEVINFO_DATA *data)
     DeviceSet *set = handle;
     if (!set || handle == INVALID_HANDLE_VALUE)
         return fail(ERROR_INVALID_HANDLE);
-    if (index >= set->count)
+    /* With DIGCF_PRESENT the set skips the rows of devices that are not attached. */
+    size_t i = 0;
+    for (uint32_t listed = 0; i < set->count; i++)
+        if (!(set->present && set->rows[i].problem == CM_PROB_PHANTOM) && listed++ == index)
+            break;
+    if (i >= set->count)
         return fail(ERROR_NO_MORE_ITEMS);
     GUID *g = &data->ClassGuid;
     memset(g, 0, sizeof *g);
-    sscanf(set->rows[index].guid, "%8x-%4hx-%4hx-%2hhx%2hhx-%2hhx%2hhx%2hhx%2hhx%2hhx%2hhx", &g->Data1, &g->Data2,
+    sscanf(set->rows[i].guid, "%8x-%4hx-%4hx-%2hhx%2hhx-%2hhx%2hhx%2hhx%2hhx%2hhx%2hhx", &g->Data1, &g->Data2,
            &g->Data3, &g->Data4[0], &g->Data4[1], &g->Data4[2], &g->Data4[3], &g->Data4[4], &g->Data4[5],
            &g->Data4[6], &g->Data4[7]);
-    data->DevInst = index + 2;
+    data->DevInst = (uint32_t)i + 2;
     data->Reserved = NULL;
     errno = 0;
     return 1;

@@ -45,6 +45,9 @@ namespace tests
         /// <summary>The problem number of every row, by instance ID.</summary>
         string[] Problems() => File.ReadAllLines(table).Select(l => l.Split('\t')).Select(f => f[1] + "=" + f[3]).ToArray();
 
+        /// <summary>Puts a row for a device that is no longer attached before the given one.</summary>
+        void AddStaleBefore(string id, string row) => File.WriteAllLines(table, File.ReadAllLines(table).SelectMany(l => l.Contains(id) ? new[] { row, l } : new[] { l }));
+
         string[] ProblemsWith(params (string id, int problem)[] changes)
         {
             var rows = Problems();
@@ -86,11 +89,21 @@ namespace tests
         {
             RunChanging(new[] { (Ublox, 22) }, "gpsdev", "0");
             RunChanging(new[] { (Ublox, 0) }, "gpsdev", "1");
+
+            // The receiver's entry from another USB port, not attached now, comes first.
+            AddStaleBefore(Ublox, Row(Ports, @"USB\VID_1546&PID_01A7\5&2A7C3E1F&0&1", @"USB\VID_1546&PID_01A7", 45));
+            RunChanging(new[] { (Ublox, 22) }, "gpsdev", "0");
+
+            // A hardware ID list longer than 256 UTF-16 characters.
+            string ids = string.Join(",", Enumerable.Range(1, 10).Select(n => $@"USB\VID_1546&PID_01A7&REV_{n:D4}&MI_00"));
+            File.WriteAllLines(table, File.ReadAllLines(table).Select(l => l.Contains(Ublox) ? Row(Ports, Ublox, ids, 22) : l));
+            RunChanging(new[] { (Ublox, 0) }, "gpsdev", "1");
         }
 
         [Fact]
         public void Gpsdev2DisablesHuaweiSensor()
         {
+            AddStaleBefore(Huawei, Row(Sensor, @"USB\VID_12D1&PID_1570&MI_02\6&1B2F0C4D&0&0001", @"USB\VID_12D1&PID_1570&MI_02", 45));
             RunChanging(new[] { (Huawei, 22) }, "gpsdev", "2");
         }
 
@@ -111,6 +124,7 @@ namespace tests
             Run("gpsdev", "3");
             Run("SetDev");
             Run("SetDev", "disable");
+            Run("SetDev", "disable", "");
             Run("SetDev", "stop", "VID_");
             Assert.Equal(expected, Problems());
         }

@@ -107,6 +107,7 @@ namespace SetDev
         private const uint DIGCF_PROFILE = 0x00000008;
         private const uint DIGCF_DEVICEINTERFACE = 0x00000010;
         private const UInt32 ERROR_INVALID_DATA = 13;
+        private const UInt32 ERROR_INSUFFICIENT_BUFFER = 122;
         private const UInt32 ERROR_NO_MORE_ITEMS = 259;
         private const UInt32 ERROR_ELEMENT_NOT_FOUND = 1168;
         private const UInt32 DIF_PROPERTYCHANGE = 0x00000012;
@@ -191,8 +192,8 @@ namespace SetDev
 
                     // This is a substring match, not an equality test. Every listed device whose
                     // instance ID contains the stored ID is changed, so one call can switch
-                    // several devices.
-                    if (DeviceId.Contains(_strId))
+                    // several devices. An empty ID matches none.
+                    if (_strId != "" && DeviceId.Contains(_strId))
                     {
                         Console.WriteLine(DeviceId);
                         Console.WriteLine("\n");
@@ -231,13 +232,13 @@ namespace SetDev
                         // SetupDiChangeState. SetupDiChangeState applies whatever
                         // DIF_PROPERTYCHANGE parameters are set at that moment.
                         result = SetupDiSetClassInstallParams(PnPHandle, ref devInfo, ref Params, (uint)Marshal.SizeOf(Params));
-                        // CheckError reads the last Win32 error, so it must directly follow the
-                        // call it checks, before any other P/Invoke can overwrite that error.
-                        CheckError("SetupDiSetClassInstallParams", -1);
+                        // A failed call's error is the last Win32 error, so CheckError must directly
+                        // follow the call it checks, before any other P/Invoke can overwrite it.
+                        CheckError("SetupDiSetClassInstallParams", result ? 0 : -1);
 
                         result = SetupDiChangeState(PnPHandle, ref devInfo);
                         Int32 er = Marshal.GetLastWin32Error();
-                        CheckError("SetupDiChangeState", -1);
+                        CheckError("SetupDiChangeState", result ? 0 : -1);
                     }
 
                 }
@@ -320,11 +321,11 @@ namespace SetDev
                             Params.HwProfile = 0;
 
                             result = SetupDiSetClassInstallParams(PnPHandle, ref devInfo, ref Params, (uint)Marshal.SizeOf(Params));
-                            CheckError("SetupDiSetClassInstallParams", -1);
+                            CheckError("SetupDiSetClassInstallParams", result ? 0 : -1);
 
                             result = SetupDiChangeState(PnPHandle, ref devInfo);
                             Int32 er = Marshal.GetLastWin32Error();
-                            CheckError("SetupDiChangeState", -1);
+                            CheckError("SetupDiChangeState", result ? 0 : -1);
                         }
                     }
 
@@ -477,9 +478,9 @@ namespace SetDev
         }
 
         /// <summary>
-        /// The property is read into a fixed 512-byte unmanaged buffer, and only requiredSize bytes
-        /// are copied back. The data is decoded as UTF-16, so a 40-character name takes 82 bytes
-        /// including its terminator.
+        /// The property is read into a 512-byte unmanaged buffer, grown when the call asks for more,
+        /// and only requiredSize bytes are copied back. The data is decoded as UTF-16, so a
+        /// 40-character name takes 82 bytes including its terminator.
         /// </summary>
         private static string GetStringPropertyForDevice(IntPtr info, SP_DEVINFO_DATA devdata, uint propId)
         {
@@ -490,7 +491,12 @@ namespace SetDev
                 uint nBytes = 512;
                 szBuffer = Marshal.AllocHGlobal((int)nBytes);
                 uint requiredSize = 0;
-                SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out proptype, szBuffer, nBytes, ref requiredSize);
+                while (!SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out proptype, szBuffer, nBytes, ref requiredSize)
+                    && Marshal.GetLastWin32Error() == ERROR_INSUFFICIENT_BUFFER)
+                {
+                    nBytes = requiredSize;
+                    szBuffer = Marshal.ReAllocHGlobal(szBuffer, (IntPtr)nBytes);
+                }
 
                 byte[] buffer = new byte[requiredSize];
                 Marshal.Copy(szBuffer, buffer, 0, (int)requiredSize);

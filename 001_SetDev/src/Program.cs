@@ -12,8 +12,8 @@ namespace SetDev
                 return;
             }
             DeviceHelper helper = new DeviceHelper();
-            // An empty ID would match every device, so enable and disable need one.
-            if ((args[0] == "disable" || args[0] == "enable") && (args.Length < 2 || args[1] == ""))
+            // enable and disable need an ID.
+            if ((args[0] == "disable" || args[0] == "enable") && args.Length < 2)
             {
                 return;
             }

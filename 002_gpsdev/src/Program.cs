@@ -65,8 +65,8 @@ namespace gpsdev
 
             try
             {
-                // Get information about all the installed devices for the specified device setup class.
-                info = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                // Get information about all the attached devices for the specified device setup class.
+                info = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
                 CheckError("SetupDiGetClassDevs");
                 // Enumerate the installed devices from the device information set that SetupDiGetClassDevs returns. SetupDiEnumDeviceInfo retrieves information about a device in a device information set.
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -148,8 +148,8 @@ namespace gpsdev
 
             try
             {
-                // Get information about all the installed devices for the specified device setup class.
-                info = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                // Get information about all the attached devices for the specified device setup class.
+                info = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
                 CheckError("SetupDiGetClassDevs");
                 // Enumerate the installed devices from the device information set that SetupDiGetClassDevs returns. SetupDiEnumDeviceInfo retrieves information about a device in a device information set.
                 SP_DEVINFO_DATA devdata = new SP_DEVINFO_DATA();
@@ -244,20 +244,24 @@ namespace gpsdev
             IntPtr buffer = IntPtr.Zero;
             try
             {
-                // A fixed 512-byte buffer, enough for 256 UTF-16 characters including the
-                // terminators.
+                // A 512-byte buffer to start, enough for 256 UTF-16 characters including the
+                // terminators. It grows to the size the call asks for when that is larger.
                 uint bufsize = 0x200; // starting buffe 512
                 buffer = Marshal.AllocHGlobal((int)bufsize);
 
                 uint requiredSize = 0; // required bytes
-                SetupDiGetDeviceRegistryPropertyW(
+                while (!SetupDiGetDeviceRegistryPropertyW(
                     info,
                     ref devdata,
                     propId,
                     out proptype,
                     buffer,
                     bufsize,
-                    ref requiredSize);
+                    ref requiredSize) && Marshal.GetLastWin32Error() == ERROR_INSUFFICIENT_BUFFER)
+                {
+                    bufsize = requiredSize;
+                    buffer = Marshal.ReAllocHGlobal(buffer, (IntPtr)bufsize);
+                }
                 // Only the bytes the call reports as used are copied. For example, a requiredSize
                 // of 40 gives 20 UTF-16 characters, trailing nulls included.
                 byte[] arr = new byte[requiredSize];
@@ -388,6 +392,7 @@ namespace gpsdev
         const uint DIGCF_PROFILE = 0x00000008;
         const uint DIGCF_DEVICEINTERFACE = 0x00000010;
         const uint ERROR_INVALID_DATA = 0x0d;
+        const uint ERROR_INSUFFICIENT_BUFFER = 0x7a;
         const uint ERROR_NO_MORE_ITEMS = 0x103; // No more data is available.
         const uint ERROR_ELEMENT_NOT_FOUND = 0x490; // Element not found.
         const uint DIF_PROPERTYCHANGE = 0x12;
