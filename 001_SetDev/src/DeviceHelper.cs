@@ -159,9 +159,6 @@ namespace SetDev
             string DeviceId;
             StringBuilder Devname = new StringBuilder(256);
 
-            string id = _strId;
-            string[] words = id.Split('&');
-
             try
             {
                 // An empty class GUID together with DIGCF_ALLCLASSES lists devices of every class.
@@ -185,7 +182,6 @@ namespace SetDev
                     if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                         break;
 
-                    DeviceId = "";
                     Devname.Clear();
                     SetupDiGetDeviceInstanceId(PnPHandle, ref devInfo, Devname, Devname.Capacity, IntPtr.Zero);
                     DeviceId = Devname.ToString();
@@ -202,7 +198,7 @@ namespace SetDev
                         int rc = CM_Get_DevNode_Status(out status, out problema, devInfo.devInst, 0);
                         // If the node status cannot be read, the device is skipped rather than
                         // changed blindly.
-                        if (rc != 0)
+                        if (rc != CR_SUCCESS)
                             continue;
                         // Problem 22 is CM_PROB_DISABLED, as ConvertProblem maps it. A device that
                         // is already disabled is left alone.
@@ -237,7 +233,6 @@ namespace SetDev
                         CheckError("SetupDiSetClassInstallParams", result ? 0 : -1);
 
                         result = SetupDiChangeState(PnPHandle, ref devInfo);
-                        Int32 er = Marshal.GetLastWin32Error();
                         CheckError("SetupDiChangeState", result ? 0 : -1);
                     }
 
@@ -264,12 +259,6 @@ namespace SetDev
             string DeviceId;
             StringBuilder Devname = new StringBuilder(256);
 
-
-            string id = _strId;
-            string[] words = id.Split('&');
-
-
-
             try
             {
                 PnPHandle = SetupDiGetClassDevsW(ref ClassGuid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
@@ -283,8 +272,6 @@ namespace SetDev
                     SetupDiEnumDeviceInfo(PnPHandle, nDevice, out devInfo);
                     if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
                         break;
-
-                    DeviceId = "";
 
                     // Only devices of the USB class GUID get their instance ID read and compared.
                     // All other classes are passed over without further calls.
@@ -303,7 +290,7 @@ namespace SetDev
 
                             UInt32 status = 0, problema = 0;
                             int rc = CM_Get_DevNode_Status(out status, out problema, devInfo.devInst, 0);
-                            if (rc != 0)
+                            if (rc != CR_SUCCESS)
                                 continue;
                             if ((problema == 22) && (eAction == StateChangeAction.Disable))
                                 continue;
@@ -324,7 +311,6 @@ namespace SetDev
                             CheckError("SetupDiSetClassInstallParams", result ? 0 : -1);
 
                             result = SetupDiChangeState(PnPHandle, ref devInfo);
-                            Int32 er = Marshal.GetLastWin32Error();
                             CheckError("SetupDiChangeState", result ? 0 : -1);
                         }
                     }

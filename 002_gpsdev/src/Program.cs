@@ -92,11 +92,11 @@ namespace gpsdev
 
                     if (devdata.classGuid == Sensor)
                     {
-                        string fname = GetStringPropertyForDevice(info, devdata, 1u); // hardware id
+                        string hardwareIds = GetStringPropertyForDevice(info, devdata, 1u); // hardware id
                         // Hardware IDs come back as several null-separated strings, so Contains
                         // checks every ID at once. All three substrings must appear, though not
                         // necessarily in the same ID.
-                        if (fname != null && fname.Contains("USB") && fname.Contains("12D1") && fname.Contains("1570"))
+                        if (hardwareIds != null && hardwareIds.Contains("USB") && hardwareIds.Contains("12D1") && hardwareIds.Contains("1570"))
                         {
                             // 找到传感器
                             var ch = new SP_CLASSINSTALL_HEADER();
@@ -117,7 +117,6 @@ namespace gpsdev
                             CheckError("SetupDiSetClassInstallParams");
 
                             SetupDiChangeState(info, ref devdata);
-                            int lastError = Marshal.GetLastWin32Error();
                             CheckError("SetupDiChangeState");
                             break;
                         }
@@ -170,11 +169,11 @@ namespace gpsdev
 
                     if (devdata.classGuid == ComPort)
                     {
-                        string fname = GetStringPropertyForDevice(info, devdata, 1u); // hardware id
+                        string hardwareIds = GetStringPropertyForDevice(info, devdata, 1u); // hardware id
                         // Hardware IDs come back as several null-separated strings, so Contains
                         // checks every ID at once. All three substrings must appear, though not
                         // necessarily in the same ID.
-                        if (fname != null && fname.Contains("USB") && fname.Contains("1546") && fname.Contains("01A7"))
+                        if (hardwareIds != null && hardwareIds.Contains("USB") && hardwareIds.Contains("1546") && hardwareIds.Contains("01A7"))
                         {
                             // 找到com口
                             var ch = new SP_CLASSINSTALL_HEADER();
@@ -195,7 +194,6 @@ namespace gpsdev
                             CheckError("SetupDiSetClassInstallParams");
 
                             SetupDiChangeState(info, ref devdata);
-                            int lastError = Marshal.GetLastWin32Error();
                             CheckError("SetupDiChangeState");
                             break;
                         }
@@ -240,7 +238,7 @@ namespace gpsdev
             uint propId // the property we want
             )
         {
-            uint proptype, outsize;
+            uint proptype;
             IntPtr buffer = IntPtr.Zero;
             try
             {
@@ -281,8 +279,7 @@ namespace gpsdev
 
                 // Encoding.Unicode matches the W variant of the API. Embedded nulls stay in the
                 // string, which does not affect the Contains checks.
-                var value = Encoding.Unicode.GetString(arr);
-                return value;
+                return Encoding.Unicode.GetString(arr);
             }
             finally
             {
